@@ -143,7 +143,7 @@ namespace LumiLauncher
             try
             {
                 int imported = await Task.Run(() => Recovery.ImportInstallers(Path.Combine(Application.StartupPath, "assets")));
-                status = imported > 0 ? "Kept " + imported + " verified installers from assets." : "";
+                status = imported == 0 ? "" : "Kept " + imported + (imported == 1 ? " verified installer" : " verified installers") + " from assets.";
             }
             catch (Exception e) { status = "Couldn't keep the installers in assets: " + e.Message; }
             await FindComputer();
