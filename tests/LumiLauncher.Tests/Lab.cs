@@ -134,6 +134,12 @@ namespace LumiLauncher.Tests
             return (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(File.ReadAllText(result));
         }
 
+        /// <summary>A job's error message, or "" when it has none.</summary>
+        public static string Error(Dictionary<string, object> result)
+        {
+            return result.ContainsKey("error") ? (string)result["error"] : "";
+        }
+
         /// <summary>A file built beside the tests (xunit runs them from a shadow copy).</summary>
         public static string Beside(string name)
         {

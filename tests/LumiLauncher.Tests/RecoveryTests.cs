@@ -26,11 +26,6 @@ namespace LumiLauncher.Tests
             }
         }
 
-        static string Error(Dictionary<string, object> r)
-        {
-            return r.ContainsKey("error") ? (string)r["error"] : "";
-        }
-
         [Fact]
         public void BackupZipsTheFolderAndCountsAnUnreadableFileAsSkipped()
         {
@@ -41,7 +36,7 @@ namespace LumiLauncher.Tests
                 Write(Path.Combine(data, "sub", "b.txt"), "b");
                 Tool(data, "ln", "-s /nonexistent unreadable");
                 var r = lab.Run(null, "--backup", data, "out");
-                Assert.True((bool)r["ok"], Error(r));
+                Assert.True((bool)r["ok"], Lab.Error(r));
                 Assert.Equal(2, r["files"]);
                 Assert.Equal(1, r["skipped"]);
                 Assert.Equal(new[] { "data/a.txt", "data/sub/b.txt" }, ((IEnumerable)r["entries"]).Cast<string>().OrderBy(x => x));
@@ -67,17 +62,17 @@ namespace LumiLauncher.Tests
                 }
 
                 var r = lab.Run("secret words", "--export-backup", "data", "personal", "backup.lumi");
-                Assert.True((bool)r["ok"], Error(r));
+                Assert.True((bool)r["ok"], Lab.Error(r));
                 Assert.Equal(2, ((Dictionary<string, object>)r["receipt"])["files"]);
                 Assert.True(File.Exists(Path.Combine(lab.Root, "backup.lumi")));
 
                 r = lab.Run("wrong words", "--restore-backup", "backup.lumi", "wrong");
                 Assert.False((bool)r["ok"]);
-                Assert.Contains("passphrase is wrong", Error(r));
+                Assert.Contains("passphrase is wrong", Lab.Error(r));
                 Assert.False(Directory.Exists(Path.Combine(lab.Root, "wrong")));
 
                 r = lab.Run("secret words", "--restore-backup", "backup.lumi", "back");
-                Assert.True((bool)r["ok"], Error(r));
+                Assert.True((bool)r["ok"], Lab.Error(r));
                 Assert.Equal("{\"name\":\"Lumi\"}", File.ReadAllText(Path.Combine(lab.Root, "back", "data", "userData", "profile.json")));
                 Assert.Equal("private", File.ReadAllText(Path.Combine(lab.Root, "back", "personal", "notes.txt")));
             }
@@ -98,13 +93,13 @@ namespace LumiLauncher.Tests
             {
                 KeepSetup(lab);
                 var r = lab.Run(null, "--repair-kept", "1.0.0");
-                Assert.True((bool)r["ok"], Error(r));
+                Assert.True((bool)r["ok"], Lab.Error(r));
                 Assert.Equal(0, r["exitCode"]);
                 string zip = Directory.GetFiles(Path.Combine(lab.Launcher, "backups")).Single();
                 Assert.StartsWith("before-repair-1.0.0", Path.GetFileName(zip));
                 Assert.Equal("1.0.0", lab.Run(null, "--status")["lumi"]);
 
-                Assert.Contains("No verified installer for this version", Error(lab.Run(null, "--repair-kept", "0.9.0")));
+                Assert.Contains("No verified installer for this version", Lab.Error(lab.Run(null, "--repair-kept", "0.9.0")));
             }
         }
 
@@ -116,7 +111,7 @@ namespace LumiLauncher.Tests
                 KeepSetup(lab);
                 Write(Path.Combine(lab.LocalData, "Lumi", "userData", "profile-format.json"), "{\"format\":2}");
                 var r = lab.Run(null, "--repair-kept", "1.0.0");
-                Assert.Contains("does not declare support for this data format", Error(r));
+                Assert.Contains("does not declare support for this data format", Lab.Error(r));
                 Assert.False(Directory.Exists(Path.Combine(lab.Launcher, "backups")));
                 Assert.Null(lab.Run(null, "--status")["lumi"]);
             }
@@ -144,7 +139,7 @@ namespace LumiLauncher.Tests
             using (var lab = new Lab())
             {
                 var r = lab.Run(null, "--status");
-                Assert.True((bool)r["ok"], Error(r));
+                Assert.True((bool)r["ok"], Lab.Error(r));
                 Assert.Null(r["lumi"]);
                 Assert.Equal(false, r["lumiRunning"]);
                 Assert.Equal(false, r["ollama"]);

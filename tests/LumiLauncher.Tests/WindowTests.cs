@@ -17,7 +17,7 @@ namespace LumiLauncher.Tests
             using (var form = new LauncherForm(true))
             {
                 var r = lab.Run(null, "--screenshot", "fresh.png", "fresh");
-                Assert.True((bool)r["ok"], r.ContainsKey("error") ? (string)r["error"] : "");
+                Assert.True((bool)r["ok"], Lab.Error(r));
                 using (var png = Image.FromFile(Path.Combine(lab.Root, "fresh.png")))
                     Assert.Equal(form.Size, png.Size);
             }
