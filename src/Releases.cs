@@ -231,7 +231,7 @@ namespace LumiLauncher
             // The long timeout covers downloading whole pieces. Callers that fetch small files
             // shorten it.
             http.Timeout = TimeSpan.FromMinutes(30);
-            http.DefaultRequestHeaders.UserAgent.ParseAdd("LumiLauncher/1.2.0");
+            http.DefaultRequestHeaders.UserAgent.ParseAdd("LumiLauncher/" + Config.Version);
             return http;
         }
 
