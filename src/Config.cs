@@ -1,10 +1,4 @@
 using System;
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Net.Http;
-using System.Drawing.Imaging;
-using System.Windows.Forms;
-using System.Web.Script.Serialization;
 
 namespace LumiLauncher {
 // Configuration baked in at build time: a mode that can change what is installed

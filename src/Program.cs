@@ -1,5 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
+using System.IO.Compression;
 using System.Net;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -38,7 +42,7 @@ namespace LumiLauncher
         public static int Run(string[] args)
         {
             string result = null;
-            var rest = new System.Collections.Generic.List<string>();
+            var rest = new List<string>();
             for (int i = 0; i < args.Length; i++)
             {
                 // "--result" and its path are pulled out wherever they appear, so the remaining
@@ -47,7 +51,7 @@ namespace LumiLauncher
                 if (args[i] == "--result" && i + 1 < args.Length) result = args[++i];
                 else rest.Add(args[i]);
             }
-            var o = new System.Collections.Generic.Dictionary<string, object>();
+            var o = new Dictionary<string, object>();
             int code = 0;
             try
             {
@@ -104,10 +108,10 @@ namespace LumiLauncher
                     }
                     case "--backup":
                     {
-                        var r = DataBackup.Run(new System.Collections.Generic.List<string> { rest[1] }, rest[2], "test");
+                        var r = DataBackup.Run(new List<string> { rest[1] }, rest[2], "test");
                         o["zip"] = r.Zip; o["files"] = r.Files; o["skipped"] = r.Skipped;
-                        var entries = new System.Collections.Generic.List<string>();
-                        using (var z = System.IO.Compression.ZipFile.OpenRead(r.Zip))
+                        var entries = new List<string>();
+                        using (var z = ZipFile.OpenRead(r.Zip))
                             foreach (var e in z.Entries) entries.Add(e.FullName);
                         o["entries"] = entries;
                         break;
@@ -167,14 +171,14 @@ namespace LumiLauncher
             return code;
         }
 
-        static System.Collections.Generic.List<string> KeptVersions()
+        static List<string> KeptVersions()
         {
-            var l = new System.Collections.Generic.List<string>();
+            var l = new List<string>();
             foreach (var k in Kept.List()) l.Add(k.Version);
             return l;
         }
 
-        static void Describe(System.Collections.Generic.Dictionary<string, object> result, Release r)
+        static void Describe(Dictionary<string, object> result, Release r)
         {
             result["version"] = r.Version;
             result["size"] = r.Windows.Size;
@@ -222,17 +226,17 @@ namespace LumiLauncher
             // the user's display or taskbar.
             f.StartPosition = FormStartPosition.Manual;
             f.ShowInTaskbar = false;
-            f.Location = new System.Drawing.Point(-10000, -10000);
+            f.Location = new Point(-10000, -10000);
             f.Show();
             // DoEvents lets the pending layout and paint messages run before the capture; without
             // it DrawToBitmap can capture a half-laid-out window.
             Application.DoEvents();
             // The bitmap spans the whole form including its border, so the PNG matches the
             // window's outer size.
-            using (var bmp = new System.Drawing.Bitmap(f.Width, f.Height))
+            using (var bmp = new Bitmap(f.Width, f.Height))
             {
-                f.DrawToBitmap(bmp, new System.Drawing.Rectangle(0, 0, f.Width, f.Height));
-                bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+                f.DrawToBitmap(bmp, new Rectangle(0, 0, f.Width, f.Height));
+                bmp.Save(png, ImageFormat.Png);
             }
             f.Close();
         }

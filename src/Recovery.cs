@@ -2,14 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Reflection;
-using System.Net.Http;
 using System.Threading.Tasks;
 using System.Text;
-using System.Drawing.Imaging;
-using System.Windows.Forms;
 using System.Web.Script.Serialization;
 
 namespace LumiLauncher {
