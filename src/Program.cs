@@ -189,11 +189,10 @@ namespace LumiLauncher
         {
             // Size is 160 MB (160 << 20 = 167,772,160 bytes), matching the "74 of 160 MB" text in
             // the busy state.
-            var r = new Release { Version = "1.0.0-beta.5",
+            return new Release { Version = "1.0.0-beta.5",
                 Released = "2026-10-20T12:00:00Z",
                 Notes = "On your desktop, her chat and Code Lab are just a box beside her. Carry her to another monitor, make her bigger or smaller, and Electron's newest security patch.",
                 Windows = new WindowsInstaller { Size = 160L << 20 } };
-            return r;
         }
 
         /// <summary>Render the form for one runtime state and save a PNG of exactly what the window shows.</summary>
