@@ -41,14 +41,14 @@ namespace LumiLauncher
     {
         public static int Run(string[] args)
         {
-            string result = null;
+            string resultFile = null;
             var rest = new List<string>();
             for (int i = 0; i < args.Length; i++)
             {
                 // "--result" and its path are pulled out wherever they appear, so the remaining
                 // options keep their positions in rest. A trailing "--result" with no path stays
                 // in rest as an ordinary argument.
-                if (args[i] == "--result" && i + 1 < args.Length) result = args[++i];
+                if (args[i] == "--result" && i + 1 < args.Length) resultFile = args[++i];
                 else rest.Add(args[i]);
             }
             var o = new Dictionary<string, object>();
@@ -167,7 +167,7 @@ namespace LumiLauncher
             }
             // Without "--result" only the exit code tells the caller the outcome; the JSON is
             // built but never written.
-            if (result != null) File.WriteAllText(result, new JavaScriptSerializer().Serialize(o));
+            if (resultFile != null) File.WriteAllText(resultFile, new JavaScriptSerializer().Serialize(o));
             return code;
         }
 
