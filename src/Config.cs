@@ -9,7 +9,7 @@ public static class Config {
     private const string PublicKeyBase64 = "POCjuxcUW+As3o0cpSfeDa3kStw08p06bpjkDTtU7X1bEjWx/XymoM6JcHxf+bSkXpBMorUGiTKV96iyWTqPsQ==";
     private const string RecoveryKeyBase64 = "2RXwDvTt4feDY3kG88z2UKA9A0oC3bEkNCAUZmpsG3bLJ1kvaACAr6O97qSpoR7z1ZVgntjxso2aigRFlUm6kA==";
     /// <summary>
-    /// A URL shorter than one character counts as unset.
+    /// An empty URL counts as unset.
     /// </summary>
     public static bool UpdateUrlIsSet { get { return UpdateUrl.Length > 0; } }
     /// <summary>
