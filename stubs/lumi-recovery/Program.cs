@@ -102,7 +102,7 @@ namespace LumiRecovery
             if (!File.Exists(input)) throw new Exception("The backup " + input + " does not exist.");
             byte[] all = File.ReadAllBytes(input);
             int head = Magic.Length + 32;
-            if (all.Length < head + 16 + 32 || Encoding.ASCII.GetString(all, 0, Magic.Length) != "LUMIREC1")
+            if (all.Length < head + 16 + 32 || Encoding.ASCII.GetString(all, 0, Magic.Length) != Encoding.ASCII.GetString(Magic))
                 throw new Exception("That file isn't a Lumi backup.");
             byte[] salt = Slice(all, Magic.Length, 16), iv = Slice(all, Magic.Length + 16, 16);
             byte[] encKey, macKey;
